@@ -33,8 +33,7 @@ namespace TorroFen{
                 EventWaitHandle eventNoLibraryHandler = new EventWaitHandle(false, EventResetMode.AutoReset, "NoLibraryEvent", out isNew);
                 EventWaitHandle eventLockedCardHandler = new EventWaitHandle(false, EventResetMode.AutoReset, "LockedCardEvent", out isNew);
                 Process p = new Process();
-                // CodeBase is a URI, so the combined path keeps its URI form.
-                string ProcPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase), "proxiesApp.exe");
+                string ProcPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "proxiesApp.exe");
                 p.StartInfo.FileName = ProcPath;
                 string CommandLine = "";
                 // Each argument is wrapped in quotes as is; an argument holding a quote or ending
