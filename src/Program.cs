@@ -61,12 +61,14 @@ namespace TorroFen{
                     // The timeout index is overwritten here, but the exit code comes from retval,
                     // so this value is never used.
                     result = 7;
-                    // ProcessName has no extension and is compared ignoring case, so only the
-                    // second comparison can match; every process with that name is killed, not
-                    // only the one started here.
-                    foreach (var process in Process.GetProcesses())
-                        if (string.Equals(process.ProcessName, "ProxiesApp.exe", StringComparison.OrdinalIgnoreCase) || string.Equals(process.ProcessName, "ProxiesApp", StringComparison.OrdinalIgnoreCase))
-                            process.Kill();
+                    // Only the helper started here is killed; a kill that races with its exit is
+                    // only logged.
+                    try
+                    {
+                        if (!p.HasExited)
+                            p.Kill();
+                    }
+                    catch (Exception) { Write2Log("proxiesApp exited"); }
                     retval = -7;
 
                 }
