@@ -43,11 +43,11 @@ namespace TorroFen{
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.StartInfo.Arguments = CommandLine;
-                p.Start();
                 // args[18] is the wait limit in milliseconds, so at least 19 arguments are
                 // required; fewer throws and the outer catch returns -1. A non-numeric value also
-                // lands there.
+                // lands there, before the helper is started.
                 int Timeout = Convert.ToInt32(args[18]);
+                p.Start();
                 int result;
                 Write2Log("proxiesApp Started");
                 // WaitAny returns the index of the signalled handle in this array, so this order
