@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 namespace TorroFen{
@@ -36,10 +37,10 @@ namespace TorroFen{
                 string ProcPath = System.IO.Path.Combine(System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "proxiesApp.exe");
                 p.StartInfo.FileName = ProcPath;
                 string CommandLine = "";
-                // Each argument is wrapped in quotes as is; an argument holding a quote or ending
-                // in a backslash will be split differently by the helper.
+                // Each argument is wrapped in quotes, with its quotes, the backslashes before them
+                // and those at its end escaped, so the helper reads it back as given.
                 for (index = 0; index < args.Length; index++)
-                    CommandLine += "\"" + args[index] + "\" ";
+                    CommandLine += "\"" + Regex.Replace(Regex.Replace(args[index], @"(\\*)""", @"$1$1\"""), @"(\\+)$", "$1$1") + "\" ";
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 p.StartInfo.Arguments = CommandLine;
