@@ -139,8 +139,8 @@ namespace TorroFen{
 
         public static void Write2Log(string msg)
         {
-            string sysTmp = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string logfile = sysTmp + @"\TorroFen.log";
+            string exeFolder = System.IO.Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string logfile = exeFolder + @"\TorroFen.log";
 
             lock (lockObj)
             {
